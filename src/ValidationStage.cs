@@ -40,7 +40,7 @@ public sealed class ValidationStage
             CheckTimecode(manifest, headers, frameNumbers, config, checks);
         }
 
-        var checksum = ComputeSequenceChecksum(files);
+        var checksum = ComputeSequenceChecksum(files, _log);
         return new ValidationOutcome(checks, files.Count, totalBytes, checksum);
     }
 
@@ -511,8 +511,9 @@ public sealed class ValidationStage
 
     /// <summary>
     /// Combines the xxHash64 of every file, in sequence order, into one xxHash64 digest.
+    /// DeliveryStage re-hashes what it places with the same digest.
     /// </summary>
-    private string? ComputeSequenceChecksum(List<string> files)
+    internal static string? ComputeSequenceChecksum(List<string> files, ILogger log)
     {
         try
         {
@@ -528,7 +529,7 @@ public sealed class ValidationStage
         }
         catch (Exception ex)
         {
-            _log.LogWarning(ex, "Sequence checksum failed");
+            log.LogWarning(ex, "Sequence checksum failed");
             return null;
         }
     }
