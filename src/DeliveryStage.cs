@@ -95,7 +95,8 @@ public sealed class DeliveryStage
         }
 
         var placed = SequenceFiles(exrDir);
-        var bytes = placed.Sum(f => new FileInfo(f).Length);
+        // A placed link counts its target's bytes, not the link's own size.
+        var bytes = placed.Sum(f => (new FileInfo(f).ResolveLinkTarget(true) as FileInfo ?? new FileInfo(f)).Length);
         var checksum = ValidationStage.ComputeSequenceChecksum(placed, _log);
         var expected = string.IsNullOrWhiteSpace(item.ExpectedChecksum)
             ? ValidationStage.ComputeSequenceChecksum(source, _log)

@@ -130,6 +130,7 @@ public class PreviewAndDeliveryTests
 
         var linked = await Run("symlink", new DeliveryManifestItem { ItemId = "ok", ShotCode = "sh010", ExrDir = good });
         Assert.True(linked.Ok);
+        Assert.Equal(copied.Items[0].TotalBytes, linked.Items[0].TotalBytes);
         Assert.NotNull(new FileInfo(Path.Combine(linked.Items[0].ExrPath!, "sh010.1001.exr")).LinkTarget);
     }
 }
