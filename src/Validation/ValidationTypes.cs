@@ -47,17 +47,11 @@ public sealed partial class SequencePattern
         var open = outputPattern.IndexOf('[');
         var close = open < 0 ? -1 : outputPattern.IndexOf(']', open);
         // A pattern with no frame token names a single file: all of it but the extension is prefix.
-        if (close < 0)
-            return new SequencePattern
-            {
-                Prefix = Path.GetFileNameWithoutExtension(outputPattern),
-                Extension = Path.GetExtension(outputPattern),
-                _pattern = outputPattern,
-            };
+        var single = close < 0;
         return new SequencePattern
         {
-            Prefix = outputPattern[..open],
-            Extension = outputPattern[(close + 1)..],
+            Prefix = single ? Path.GetFileNameWithoutExtension(outputPattern) : outputPattern[..open],
+            Extension = single ? Path.GetExtension(outputPattern) : outputPattern[(close + 1)..],
             _pattern = outputPattern,
         };
     }
