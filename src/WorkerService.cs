@@ -8,13 +8,14 @@ namespace VFXReviewWorker;
 /// crashed job, replays the report spool, heartbeats with the running job's id, and claims and runs
 /// one job at a time. A backend that stops answering is logged and tried again, never fatal.
 /// </summary>
-public sealed class WorkerService(
-    WorkerOptions options,
-    ApiClient api,
-    ReportSpooler spooler,
-    JobExecutor executor,
-    ILogger<WorkerService> log) : BackgroundService
+public sealed class WorkerService : BackgroundService
 {
+    private readonly WorkerOptions _options;
+    private readonly ApiClient _api;
+    private readonly ReportSpooler _spooler;
+    private readonly JobExecutor _executor;
+    private readonly ILogger<WorkerService> _log;
+
     private static readonly string[] JobTypes = { "RENDER", "PREVIEW_ONLY", "DELIVERY_BUILD" };
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(15);
@@ -25,26 +26,35 @@ public sealed class WorkerService(
 
     private sealed record RunningJob(string Id, CancellationTokenSource Cancel);
 
+    public WorkerService(WorkerOptions options, ApiClient api, ReportSpooler spooler, JobExecutor executor, ILogger<WorkerService> log)
+    {
+        _options = options;
+        _api = api;
+        _spooler = spooler;
+        _executor = executor;
+        _log = log;
+    }
+
     protected override async Task ExecuteAsync(CancellationToken shutdown)
     {
         var registration = await RegisterAsync(shutdown);
         var machineId = registration.MachineId;
-        log.LogInformation("Registered as {MachineId} ({Machine}, worker {Version})",
-            machineId, options.MachineName, options.WorkerVersion);
+        _log.LogInformation("Registered as {MachineId} ({Machine}, worker {Version})",
+            machineId, _options.MachineName, _options.WorkerVersion);
 
-        await api.ReportVersionAsync(options, shutdown);
-        await executor.ReconcileAsync(machineId, shutdown);
+        await _api.ReportVersionAsync(_options, shutdown);
+        await _executor.ReconcileAsync(machineId, shutdown);
 
-        var spool = spooler.RunAsync(shutdown);
+        var spool = _spooler.RunAsync(shutdown);
         var heartbeat = HeartbeatLoopAsync(machineId, shutdown);
         try
         {
             while (!shutdown.IsCancellationRequested)
             {
                 ClaimedJob? job = null;
-                try { job = await api.ClaimAsync(machineId, JobTypes, shutdown); }
+                try { job = await _api.ClaimAsync(machineId, JobTypes, shutdown); }
                 catch (OperationCanceledException) when (shutdown.IsCancellationRequested) { break; }
-                catch (Exception ex) { log.LogWarning(ex, "Claim failed; trying again"); }
+                catch (Exception ex) { _log.LogWarning(ex, "Claim failed; trying again"); }
 
                 if (job is null)
                 {
@@ -52,10 +62,10 @@ public sealed class WorkerService(
                     continue;
                 }
 
-                log.LogInformation("Claimed {Type} job {JobId}", job.Type, job.Id);
+                _log.LogInformation("Claimed {Type} job {JobId}", job.Type, job.Id);
                 using var cancel = new CancellationTokenSource();
                 _running = new RunningJob(job.Id, cancel);
-                try { await executor.RunAsync(job, machineId, registration.Config, cancel.Token, shutdown); }
+                try { await _executor.RunAsync(job, machineId, registration.Config, cancel.Token, shutdown); }
                 finally { _running = null; }
             }
         }
@@ -69,10 +79,10 @@ public sealed class WorkerService(
     {
         while (true)
         {
-            try { return await api.RegisterAsync(options, shutdown); }
+            try { return await _api.RegisterAsync(_options, shutdown); }
             catch (Exception ex) when (!shutdown.IsCancellationRequested)
             {
-                log.LogWarning(ex, "Registration with {Server} failed; retrying in {Sec}s", options.ServerUrl, RetryDelay.TotalSeconds);
+                _log.LogWarning(ex, "Registration with {Server} failed; retrying in {Sec}s", _options.ServerUrl, RetryDelay.TotalSeconds);
             }
             await Task.Delay(RetryDelay, shutdown);
         }
@@ -85,15 +95,15 @@ public sealed class WorkerService(
             var running = _running;
             try
             {
-                var answer = await api.HeartbeatAsync(machineId, running?.Id, shutdown);
+                var answer = await _api.HeartbeatAsync(machineId, running?.Id, shutdown);
                 if (answer.CancelRequested && running is not null)
                 {
-                    log.LogWarning("Heartbeat asks to cancel job {JobId}", running.Id);
+                    _log.LogWarning("Heartbeat asks to cancel job {JobId}", running.Id);
                     try { running.Cancel.Cancel(); } catch (ObjectDisposedException) { /* job already ended */ }
                 }
             }
             catch (OperationCanceledException) when (shutdown.IsCancellationRequested) { break; }
-            catch (Exception ex) { log.LogWarning(ex, "Heartbeat failed; trying again"); }
+            catch (Exception ex) { _log.LogWarning(ex, "Heartbeat failed; trying again"); }
 
             try { await Task.Delay(HeartbeatInterval, shutdown); }
             catch (OperationCanceledException) { break; }

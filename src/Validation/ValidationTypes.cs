@@ -89,9 +89,14 @@ public static class XxHash64
         return hasher.GetCurrentHashAsUInt64().ToString("x16");
     }
 
-    public sealed class State(long seed)
+    public sealed class State
     {
-        private readonly System.IO.Hashing.XxHash64 _hasher = new(seed);
+        private readonly System.IO.Hashing.XxHash64 _hasher;
+
+        public State(long seed)
+        {
+            _hasher = new System.IO.Hashing.XxHash64(seed);
+        }
 
         public void Update(ReadOnlySpan<byte> bytes) => _hasher.Append(bytes);
 
