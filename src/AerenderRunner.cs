@@ -210,13 +210,16 @@ public sealed class AerenderRunner
                 var fraction = total > 0 ? Math.Min(1.0, (double)framesDone / total) : 0.0;
                 try
                 {
+                    // The reader threads add to the tail under logLock, so it is read under it too.
+                    string logTail;
+                    lock (logLock) logTail = tail.ToString();
                     // currentFrame is absolute: frameStart 1001 with 5 frames done reports 1005.
                     // Only shutdown cancels the call; cancelJob does not.
                     var report = await _api.ProgressAsync(jobId, machineId, fraction,
                         currentFrame: framesDone > 0 ? frameStart + framesDone - 1 : null,
                         totalFrames: total,
                         etaSeconds: eta.EstimateSeconds(total - framesDone),
-                        logTail: tail.ToString(),
+                        logTail: logTail,
                         ct: shutdown);
                     // A server-side cancel request only arrives in a progress response, so it is
                     // checked at most every 10 s.

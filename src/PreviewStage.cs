@@ -257,8 +257,16 @@ public sealed class PreviewStage
         {
             using var proc = Process.Start(psi);
             if (proc is null) return null;
+            // Drained unread, so ffmpeg's banner and stream info cannot fill the pipes and block it.
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromMinutes(2));
+            // A timeout or shutdown kills ffmpeg rather than leaving it running.
+            using var kill = timeout.Token.Register(() =>
+            {
+                try { proc.Kill(entireProcessTree: true); } catch { /* already gone */ }
+            });
             await proc.WaitForExitAsync(timeout.Token);
             return File.Exists(outPath) ? outPath : null;
         }

@@ -75,6 +75,11 @@ public sealed class ReportSpooler
                     delivered = await _api.SendLifecycleAsync(entry.Kind, entry.JobId, entry.Payload, ct);
             }
             catch (OperationCanceledException) { break; }
+            catch (JsonException ex)
+            {
+                _log.LogWarning(ex, "Discarding unreadable spool file {File}", next);
+                delivered = true; // not valid JSON: drop it too, or it blocks every later report
+            }
             catch (Exception ex)
             {
                 // Any other exception keeps the file and backs off.
@@ -84,14 +89,14 @@ public sealed class ReportSpooler
 
             if (delivered)
             {
-                // If the delete fails, the same report is sent again on the next pass.
-                try { File.Delete(next); } catch { /* best-effort */ }
-                backoff = TimeSpan.FromSeconds(1);
+                // If the delete fails, the same report is sent again after the backoff.
+                try { File.Delete(next); backoff = TimeSpan.FromSeconds(1); } catch { delivered = false; }
             }
-            else
+            if (!delivered)
             {
                 try { await Task.Delay(backoff, ct); } catch (OperationCanceledException) { break; }
-                // Waits 1, 2, 4 … 32 s, then 60 s each time; one success resets the wait to 1 s.
+                // Waits 1, 2, 4 … 32 s, then 60 s each time; one report sent and deleted resets the
+                // wait to 1 s.
                 backoff = TimeSpan.FromSeconds(Math.Min(backoff.TotalSeconds * 2, 60));
             }
         }

@@ -303,6 +303,11 @@ public sealed class ValidationStage
         }
 
         var startFrame = frameNumbers.Count > 0 ? frameNumbers[0] : m.FrameStart;
+        // When the first file's header is unreadable, the first sample is a later frame: step its
+        // timecode back to the start frame.
+        var firstFrame = SequencePattern.FrameFromName(Path.GetFileName(first.path)) ?? startFrame;
+        renderTc = Timecode.FromFrames(renderTc.Value.ToFrames(fps) - (firstFrame - startFrame), fps)
+            with { DropFrame = renderTc.Value.DropFrame };
         var mismatches = new List<string>();
         for (var i = 0; i < headers.Count; i++)
         {

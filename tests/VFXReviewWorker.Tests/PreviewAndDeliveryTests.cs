@@ -25,12 +25,17 @@ public class PreviewAndDeliveryTests
     {
         using var h = new Harness();
         var job = Harness.Job("p1", "PREVIEW_ONLY", PreviewManifest(h));
-        await h.Executor().RunAsync(job, "m1", new ServerConfig(), CancellationToken.None, CancellationToken.None);
+        // Like ffmpeg, it writes plenty to stderr before the thumbnail (its last argument).
+        var ffmpeg = Path.Combine(h.Dir.Path, "ffmpeg");
+        File.WriteAllText(ffmpeg, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' . >&2\nfor a; do out=$a; done\necho jpeg > \"$out\"\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await h.Executor(h.Options(ffmpeg: ffmpeg)).RunAsync(job, "m1", new ServerConfig(), CancellationToken.None, CancellationToken.None);
 
         var (kind, finalize) = Assert.Single(h.Reports());
         Assert.Equal("finalize", kind);
         var artifacts = finalize.GetProperty("artifacts");
         Assert.Equal("key-preview", artifacts.GetProperty("previewMovKey").GetString());
+        Assert.Equal("key-thumbnail", artifacts.GetProperty("thumbnailKey").GetString());
         Assert.EndsWith("sh010.mov", artifacts.GetProperty("deliveryMovPath").GetString());
         var media = finalize.GetProperty("media");
         Assert.Equal((1280, 720, 6), (media.GetProperty("width").GetInt32(), media.GetProperty("height").GetInt32(),

@@ -117,6 +117,8 @@ public class RenderJobTests
         h.Backend.Respond = (_, path) => path.EndsWith("/a/fail") && ++attempts == 1 ? (503, "{}") : null;
         var o = h.Options();
         var spooler = new ReportSpooler(h.Api(o), NullLogger<ReportSpooler>.Instance, h.SpoolDir);
+        // The oldest file is not JSON at all: it is dropped, not retried ahead of the rest.
+        File.WriteAllText(Path.Combine(h.SpoolDir, "00000000000000000000_000000.json"), "{ not json");
         spooler.Enqueue("fail", "a", new() { ["n"] = 1 });
         spooler.Enqueue("complete-render", "b", new() { ["n"] = 2 });
         spooler.Enqueue("finalize", "c", new() { ["n"] = 3 });

@@ -119,8 +119,9 @@ public sealed class Harness : IDisposable
         return System.IO.Path.Combine(dir, "stubs", name);
     }
 
-    public WorkerOptions Options(string? previewScript = null, string? afterFx = null) => new()
+    public WorkerOptions Options(string? previewScript = null, string? afterFx = null, string? ffmpeg = null) => new()
     {
+        FfmpegPath = ffmpeg,
         ServerUrl = Backend.Url,
         ApiKey = "test-key",
         AerenderPath = Stub("aerender"),

@@ -136,6 +136,11 @@ public class ValidationTests
             source: new ManifestSource { HandleFrames = 8 }), "timecode_plate_match");
         Assert.Equal(("WARN", "01:00:00:00"), (api.Status, api.Expected));
 
+        // With the first file unreadable, the next frame's timecode still places the render start.
+        File.WriteAllText(Path.Combine(seq, "sh010.1001.exr"), "");
+        var late = Validate(seq, 1001, 1005, source);
+        Assert.Equal(("PASS", "01:00:00:00"), (Check(late, "timecode_consistency").Status, Check(late, "timecode_plate_match").Actual));
+
         Exr.Write(Path.Combine(seq, "sh010.1004.exr"), 86400);
         Assert.Equal("FAIL", Check(Validate(seq, 1001, 1005), "timecode_consistency").Status);
     }
