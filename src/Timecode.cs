@@ -50,11 +50,11 @@ public readonly record struct Timecode(int Hours, int Minutes, int Seconds, int 
         // Catches rates like 0.3 that round to 0, which would otherwise divide by zero below.
         if (f <= 0) f = 24;
         var n = Math.Max(0, frames);
-        var ss = n % f;
+        var frameInSecond = n % f;
         // Whole seconds: 90061 frames at 24 fps is 3752 s plus 13 frames, 01:02:32:13. Hours do
         // not wrap at 24.
-        var mmmm = n / f;
-        return new Timecode((int)(mmmm / 3600), (int)(mmmm / 60 % 60), (int)(mmmm % 60), (int)ss, false);
+        var totalSeconds = n / f;
+        return new Timecode((int)(totalSeconds / 3600), (int)(totalSeconds / 60 % 60), (int)(totalSeconds % 60), (int)frameInSecond, false);
     }
 
     public override string ToString() => $"{Hours:D2}:{Minutes:D2}:{Seconds:D2}{(DropFrame ? ';' : ':')}{Frames:D2}";

@@ -311,11 +311,11 @@ public sealed class ValidationStage
         var mismatches = new List<string>();
         for (var i = 0; i < headers.Count; i++)
         {
-            var h = headers[i].Item2;
+            var h = headers[i].header;
             // A later sample without timecode counts as a mismatch, not a skip.
-            if (h.Timecode is null) { mismatches.Add(Path.GetFileName(headers[i].Item1) + ": no timecode"); continue; }
+            if (h.Timecode is null) { mismatches.Add(Path.GetFileName(headers[i].path) + ": no timecode"); continue; }
 
-            var frame = SequencePattern.FrameFromName(Path.GetFileName(headers[i].Item1)) ?? (startFrame + i);
+            var frame = SequencePattern.FrameFromName(Path.GetFileName(headers[i].path)) ?? (startFrame + i);
             // A sampled frame should carry the first frame's timecode plus its distance from the
             // start frame. If its filename yields no frame number, its index among the samples
             // stands in for that distance.
@@ -527,8 +527,8 @@ public sealed class ValidationStage
             var state = new XxHash64.State(0);
             foreach (var f in files)
             {
-                var fileHasher = XxHash64.HashFile(f, 1024 * 1024);
-                state.Update(System.Text.Encoding.ASCII.GetBytes(fileHasher));
+                var fileHash = XxHash64.HashFile(f, 1024 * 1024);
+                state.Update(System.Text.Encoding.ASCII.GetBytes(fileHash));
             }
             return state.Digest().ToString("x16");
         }
