@@ -171,8 +171,6 @@ public sealed class AerenderRunner
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
-        var total = totalFrames;
-
         while (!process.HasExited)
         {
             // The delay isn't tied to either token, so cancellation and stalls are noticed on the
@@ -207,7 +205,7 @@ public sealed class AerenderRunner
                 lastReportAt = DateTimeOffset.UtcNow;
                 // For example, 25 of 100 frames gives 0.25. The value is capped at 1.0, and total
                 // 0 gives 0.
-                var fraction = total > 0 ? Math.Min(1.0, (double)framesDone / total) : 0.0;
+                var fraction = totalFrames > 0 ? Math.Min(1.0, (double)framesDone / totalFrames) : 0.0;
                 try
                 {
                     // The reader threads add to the tail under logLock, so it is read under it too.
@@ -217,8 +215,8 @@ public sealed class AerenderRunner
                     // Only shutdown cancels the call; cancelJob does not.
                     var report = await _api.ProgressAsync(jobId, machineId, fraction,
                         currentFrame: framesDone > 0 ? frameStart + framesDone - 1 : null,
-                        totalFrames: total,
-                        etaSeconds: eta.EstimateSeconds(total - framesDone),
+                        totalFrames: totalFrames,
+                        etaSeconds: eta.EstimateSeconds(totalFrames - framesDone),
                         logTail: logTail,
                         ct: shutdown);
                     // A server-side cancel request only arrives in a progress response, so it is
