@@ -44,7 +44,7 @@ public static class Preflight
 
         // The ffmpeg result is never folded into ok, so a missing ffmpeg cannot fail preflight.
         if (!string.IsNullOrWhiteSpace(options.FfmpegPath))
-            Report("ffmpeg", options.FfmpegPath!, File.Exists(options.FfmpegPath), "optional — thumbnails are skipped without it");
+            Report("ffmpeg", options.FfmpegPath, File.Exists(options.FfmpegPath), "optional — thumbnails are skipped without it");
         else
             Console.WriteLine("  [ - ] ffmpeg           not configured (thumbnails will be skipped)");
 

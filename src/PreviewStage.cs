@@ -149,7 +149,7 @@ public sealed class PreviewStage
         var render = await _runner.RunProjectAsync(
             job.Id,
             machineId,
-            build.TempAep!,
+            build.TempAep,
             build.FrameCount ?? manifest.TotalFrames,
             config,
             cancelJob,

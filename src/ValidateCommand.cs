@@ -91,7 +91,7 @@ public static class ValidateCommand
 
     private static string Describe(ValidationCheck c)
     {
-        if (!string.IsNullOrWhiteSpace(c.Message)) return c.Message!;
+        if (!string.IsNullOrWhiteSpace(c.Message)) return c.Message;
         if (c.Expected is null && c.Actual is null) return "";
         return c.Expected == c.Actual ? (c.Actual ?? "") : $"expected {c.Expected}, got {c.Actual}";
     }
